@@ -109,7 +109,7 @@ namespace DragSource
     public static class DragSourceProgram
     {
         [DllImport("ole32.dll")]
-        private static extern IntPtr DropTargetForWindow(IntPtr hwnd);
+        public static extern IntPtr DropTargetForWindow(IntPtr hwnd);
 
         /// <summary>
         /// The target that the ole32 stand-in holds for control or one of its children, found by
