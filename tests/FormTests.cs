@@ -159,8 +159,8 @@ namespace DragDrop.Tests
                 Assert.Equal(new System.Drawing.Point(123, 45), Form.Location);
                 Assert.False(Form.IsDisposed);
 
-                WriteZuordnung(DateTime.Now.AddSeconds(-2), ";123;45;;;;;;;;");
-                Pump(() => Form.IsDisposed);
+                WriteZuordnung(DateTime.Now.AddSeconds(-1.5), ";123;45;;;;;;;;");
+                Pump(() => Form.IsDisposed, 1000);
                 Assert.True(Form.IsDisposed);
             });
         }
