@@ -20,8 +20,10 @@ namespace DragDrop.Tests
 
         private IDropTarget PanelTarget()
         {
-            return (IDropTarget)System.Runtime.InteropServices.Marshal.GetObjectForIUnknown(
-                DragSourceProgram.DropTargetForWindow(Field<Panel>("dropPanel").Handle));
+            Control window;
+            IDropTarget target = DragSourceProgram.FindTarget(Form, out window);
+            Assert.Same(Field<Panel>("dropPanel"), window);
+            return target;
         }
 
         [Fact]

@@ -79,7 +79,6 @@ namespace DragDrop.Tests
                 Thread.Sleep(20);
             }
         }
-
     }
 
     public class FormTests : FormFixture
