@@ -105,12 +105,14 @@ namespace DragDrop
             // true.
             _control = control ?? throw new ArgumentNullException(nameof(control));
 
-            // Handle-destroyed revokes the registration, and Disposed tears everything down.
-            // Without these, OLE would keep a registration for a dead window.
+            // Handle-destroyed revokes the registration, handle-created registers a recreated
+            // handle again, and Disposed tears everything down. Without these, OLE would keep a
+            // registration for a dead window.
             if (_control != null)
             {
                 _control.Disposed += Control_Disposed;
                 _control.HandleDestroyed += Control_HandleDestroyed;
+                _control.HandleCreated += Control_HandleCreated;
             }
 
             // Try to register immediately instead of waiting for HandleCreated
@@ -120,6 +122,11 @@ namespace DragDrop
         private void Control_HandleDestroyed(object sender, EventArgs e)
         {
             UnregisterDropTarget();
+        }
+
+        private void Control_HandleCreated(object sender, EventArgs e)
+        {
+            RegisterDropTarget();
         }
 
         private void Control_Disposed(object sender, EventArgs e)
@@ -161,9 +168,10 @@ namespace DragDrop
             try
             {
                 // Initialize OLE with proper error handling
-                int hr = OleInitialize(IntPtr.Zero);
+                int hr = _isOleInitialized ? S_OK : OleInitialize(IntPtr.Zero);
                 // S_FALSE means OLE was already initialized on this thread. It still counts as a
-                // reference that must be balanced by OleUninitialize in Dispose.
+                // reference that must be balanced by OleUninitialize in Dispose. A later
+                // registration of a recreated handle adds no further reference.
                 _isOleInitialized = (hr == S_OK || hr == S_FALSE);
                 if (!_isOleInitialized)
                 {
@@ -181,12 +189,11 @@ namespace DragDrop
                         Debug.WriteLine("Async drop target registered successfully");
                         return true;
 
-                    // Another target already owns this window. It is treated as success, so
-                    // Unregister will later revoke that other registration too.
+                    // Another target already owns this window. This one gets no callbacks, and
+                    // that registration stays its owner's to revoke.
                     case DRAGDROP_E_ALREADYREGISTERED:
                         Debug.WriteLine("Drop target already registered for this window");
-                        _isRegistered = true; // Consider it registered
-                        return true;
+                        return false;
 
                     case DRAGDROP_E_INVALIDHWND:
                         Debug.WriteLine("Invalid window handle - ensure window is fully created");
@@ -359,12 +366,16 @@ namespace DragDrop
                 Debug.WriteLine($"DragLeave error: {ex.Message}");
             }
 
-            // Clean up async operation
+            // Clean up async operation. Only a started operation is ended; DragLeave never
+            // follows a Drop, so normally none is.
             if (_isAsyncOperation && _asyncCapability != null)
             {
                 try
                 {
-                    _asyncCapability.EndOperation(DRAGDROP_S_DROP, null, DROPEFFECT_NONE);
+                    bool inOperation;
+                    _asyncCapability.InOperation(out inOperation);
+                    if (inOperation)
+                        _asyncCapability.EndOperation(DRAGDROP_S_DROP, null, DROPEFFECT_NONE);
                 }
                 catch (Exception ex)
                 {
@@ -525,6 +536,7 @@ namespace DragDrop
                 {
                     _control.Disposed -= Control_Disposed;
                     _control.HandleDestroyed -= Control_HandleDestroyed;
+                    _control.HandleCreated -= Control_HandleCreated;
                 }
             }
 

@@ -19,9 +19,6 @@ namespace DragDrop
         [PreserveSig]
         int StartOperation(IBindCtx pbcReserved);
 
-        /// <summary>
-        /// Not called; it keeps its slot in the vtable.
-        /// </summary>
         void InOperation([MarshalAs(UnmanagedType.Bool)] out bool pfInAsyncOp);
 
         void EndOperation(int hResult, IBindCtx pbcReserved, uint dwEffects);

@@ -105,8 +105,11 @@ namespace DragDrop
                 }
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Debug.WriteLine($"Error handling drop: {ex.Message}");
+                lblDropStatusClassic.Text = "Einfügefehler";
+                lblDropStatusClassic.ForeColor = Color.Red;
             }
         }
 
@@ -227,8 +230,8 @@ namespace DragDrop
         }
 
         /// <summary>
-        /// Runs on a thread-pool thread started by AsyncDropTarget.Drop. Direct label writes in
-        /// this method happen off the UI thread.
+        /// Runs on a thread-pool thread started by AsyncDropTarget.Drop, so label writes go through
+        /// the UI thread.
         /// </summary>
         private async void AsyncDropTarget_OnDrop(object sender, AsyncDragEventArgs e)
         {
@@ -249,7 +252,7 @@ namespace DragDrop
                 }
                 else
                 {
-                    lblDropStatus.Text = "sync ...";
+                    SetProgressText("sync ...", "");
                 }
 
                 return;
@@ -257,8 +260,12 @@ namespace DragDrop
             catch (Exception ex)
             {
                 Debug.WriteLine($"Error handling drop: {ex.Message}");
-                lblDropStatus.Text = "Einfügefehler";
-                lblDropStatus.ForeColor = Color.Red;
+                e.Effect = DragDropEffects.None;
+                BeginInvoke(new Action(() =>
+                {
+                    lblDropStatus.Text = "Einfügefehler";
+                    lblDropStatus.ForeColor = Color.Red;
+                }));
             }
         }
 
@@ -326,8 +333,11 @@ namespace DragDrop
                 // we change the filename, so we must create a new cmd
                 af.File_WriteCmd(tPath, "");
             }
-            catch
+            catch (Exception ex)
             {
+                Debug.WriteLine($"Error handling drop: {ex.Message}");
+                lblDropStatus.Text = "Einfügefehler";
+                lblDropStatus.ForeColor = Color.Red;
             }
         }
 

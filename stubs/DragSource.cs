@@ -96,7 +96,7 @@ namespace DragSource
             return 0;
         }
 
-        public void InOperation(out bool pfInAsyncOp) { throw new NotImplementedException(); }
+        public void InOperation(out bool pfInAsyncOp) { pfInAsyncOp = Started && !Ended.IsSet; }
 
         public void EndOperation(int hResult, IBindCtx pbcReserved, uint dwEffects)
         {

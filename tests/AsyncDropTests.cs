@@ -27,7 +27,7 @@ namespace DragDrop.Tests
         }
 
         [Fact]
-        public void AsyncDrop_CopiesTheFileUnderItsCleanedNameAndEndsWithCopy()
+        public void AsyncDrop_CopiesTheFileUnderItsCleanedNameAndEndsWithCopy_OrWithNoneWhenItCannotBeRead()
         {
             OnForm(() =>
             {
@@ -48,6 +48,13 @@ namespace DragDrop.Tests
                 Assert.Equal(S_OK, data.EndResult);
                 Assert.Equal(DragDropEffects.Copy, data.EndEffect);
                 File.Delete(copy);
+
+                var missing = new AsyncHdropDataObject(Path.Combine(SourcePath, "missing.msg"));
+                target.DragEnter(missing, 0, new POINTL(), ref effect);
+                target.Drop(missing, 0, new POINTL(), ref effect);
+                Pump(() => Field<Label>("lblDropStatus").Text == "Einfügefehler" && missing.Ended.IsSet);
+                Assert.Equal("Einfügefehler", Field<Label>("lblDropStatus").Text);
+                Assert.Equal(DragDropEffects.None, missing.EndEffect);
             });
         }
 
@@ -74,16 +81,25 @@ namespace DragDrop.Tests
         }
 
         [Fact]
-        public void ClosingTheForm_RevokesTheRegistration()
+        public void Registration_FollowsARecreatedHandle_LeavesAnotherOwnersAlone_AndIsRevokedOnClose()
         {
             OnForm(() =>
             {
-                IntPtr panel = Field<Panel>("dropPanel").Handle;
-                Assert.NotEqual(IntPtr.Zero, DragSourceProgram.DropTargetForWindow(panel));
+                Panel panel = Field<Panel>("dropPanel");
+                panel.BorderStyle = BorderStyle.Fixed3D;
+                Application.DoEvents();
+                IntPtr registered = DragSourceProgram.DropTargetForWindow(panel.Handle);
+                Assert.NotEqual(IntPtr.Zero, registered);
 
+                var second = new AsyncDropTarget(panel);
+                Assert.False(second.RegisterDropTarget());
+                second.Dispose();
+                Assert.Equal(registered, DragSourceProgram.DropTargetForWindow(panel.Handle));
+
+                IntPtr handle = panel.Handle;
                 Form.Close();
 
-                Assert.Equal(IntPtr.Zero, DragSourceProgram.DropTargetForWindow(panel));
+                Assert.Equal(IntPtr.Zero, DragSourceProgram.DropTargetForWindow(handle));
             });
         }
 
