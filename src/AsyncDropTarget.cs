@@ -105,18 +105,20 @@ namespace DragDrop
             // true.
             _control = control ?? throw new ArgumentNullException(nameof(control));
 
-            // Handle-destroyed revokes the registration, handle-created registers a recreated
-            // handle again, and Disposed tears everything down. Without these, OLE would keep a
-            // registration for a dead window.
+            // Handle-destroyed revokes the registration, and Disposed tears everything down.
+            // Without these, OLE would keep a registration for a dead window.
             if (_control != null)
             {
                 _control.Disposed += Control_Disposed;
                 _control.HandleDestroyed += Control_HandleDestroyed;
-                _control.HandleCreated += Control_HandleCreated;
             }
 
             // Try to register immediately instead of waiting for HandleCreated
             RegisterDropTarget();
+
+            // Hooked after the first registration, which may create the handle itself. From then
+            // on, each recreated handle is registered again.
+            _control.HandleCreated += Control_HandleCreated;
         }
 
         private void Control_HandleDestroyed(object sender, EventArgs e)
