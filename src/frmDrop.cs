@@ -53,8 +53,6 @@ namespace DragDrop
             //
             // this method is called for types IO (drag outside) & OL (drag inside)
             //
-            string[] formats = e.Data.GetFormats(true);
-
             ArrayList allFiles = new ArrayList();
 
             try
@@ -78,8 +76,6 @@ namespace DragDrop
                         }
 
                         allFiles.Add(tPath);
-
-                        string tRelativeName = "";
                     }
 
                     // write cmd afer final filename
