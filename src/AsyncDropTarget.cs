@@ -422,23 +422,17 @@ namespace DragDrop
                         return result;
                     }
 
-                    IDataObject dataObject = pDataObj;
                     // The capability is captured in a local because DragLeave or the next
                     // DragEnter may clear the field while the task is still running.
                     var localAsyncCapability = _asyncCapability;
-                    OLEDragDropEffects allowedEffectsTmp = (OLEDragDropEffects)pdwEffect;
-                    OLEDragDropEffects effectTmp = GetPreferredEffect(allowedEffectsTmp);
-                    var args = new AsyncDragEventArgs(pDataObj, grfKeyState, pt.x, pt.y, effectTmp, allowedEffectsTmp);
+                    OLEDragDropEffects allowedEffects = (OLEDragDropEffects)pdwEffect;
+                    OLEDragDropEffects preferredEffect = GetPreferredEffect(allowedEffects);
+                    var args = new AsyncDragEventArgs(pDataObj, grfKeyState, pt.x, pt.y, preferredEffect, allowedEffects);
 
                     // Returning right away frees the source's UI thread. OnDrop then runs on a
                     // thread-pool thread, so handlers must marshal any UI access.
                     Task.Run(() => HandleOnAsyncDrop(localAsyncCapability, args));
                     return DRAGDROP_S_DROP;
-                }
-                else
-                {
-                    // Synchronous operation is not supported
-                    var dataObject = new DataObject(pDataObj);
                 }
 
                 // Synchronous drops are rejected, and pdwEffect keeps the value passed in.
