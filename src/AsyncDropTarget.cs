@@ -30,7 +30,6 @@ namespace DragDrop
         private const int E_UNEXPECTED = unchecked((int)0x8000FFFF);
         private const int E_FAIL = unchecked((int)0x80004005);
         private const int E_INVALIDARG = unchecked((int)0x80070057);
-        private const int DRAGDROP_S_DROP = 0;
         private const int DRAGDROP_E_ALREADYREGISTERED = unchecked((int)0x80040101);
         private const int DRAGDROP_E_INVALIDHWND = unchecked((int)0x80040102);
 
@@ -299,8 +298,7 @@ namespace DragDrop
                 // Return the effect
                 pdwEffect = (uint)ValidateEffect(args.Effect, allowedEffects, preferredEffect);
 
-                // DRAGDROP_S_DROP equals S_OK here, so this is a plain success result.
-                return DRAGDROP_S_DROP;
+                return S_OK;
             }
             catch (COMException comEx)
             {
@@ -339,7 +337,7 @@ namespace DragDrop
                 // Return the effect
                 pdwEffect = (uint)ValidateEffect(args.Effect, allowedEffects, preferredEffect);
 
-                return DRAGDROP_S_DROP;
+                return S_OK;
             }
             catch (Exception ex)
             {
@@ -377,7 +375,7 @@ namespace DragDrop
                     bool inOperation;
                     _asyncCapability.InOperation(out inOperation);
                     if (inOperation)
-                        _asyncCapability.EndOperation(DRAGDROP_S_DROP, null, DROPEFFECT_NONE);
+                        _asyncCapability.EndOperation(S_OK, null, DROPEFFECT_NONE);
                 }
                 catch (Exception ex)
                 {
@@ -390,7 +388,7 @@ namespace DragDrop
             // Resets per-drag state, so the next DragEnter starts clean.
             _isAsyncOperation = false;
 
-            return DRAGDROP_S_DROP;
+            return S_OK;
         }
 
         /// <summary>
@@ -416,7 +414,7 @@ namespace DragDrop
                 if (_isAsyncOperation && _asyncCapability != null)
                 {
                     int result = _asyncCapability.StartOperation(null);
-                    if (result != DRAGDROP_S_DROP)
+                    if (result != S_OK)
                     {
                         Debug.WriteLine($"Failed to start async operation: 0x{result:X8}");
                         return result;
@@ -432,7 +430,7 @@ namespace DragDrop
                     // Returning right away frees the source's UI thread. OnDrop then runs on a
                     // thread-pool thread, so handlers must marshal any UI access.
                     Task.Run(() => HandleOnAsyncDrop(localAsyncCapability, args));
-                    return DRAGDROP_S_DROP;
+                    return S_OK;
                 }
 
                 // Synchronous drops are rejected, and pdwEffect keeps the value passed in.
@@ -459,7 +457,7 @@ namespace DragDrop
                 OnDrop?.Invoke(this, args);
                 // EndOperation must be called exactly once per started operation. The handler's
                 // Effect is reported back to the source.
-                asyncCapability?.EndOperation(DRAGDROP_S_DROP, null, (uint)args.Effect);
+                asyncCapability?.EndOperation(S_OK, null, (uint)args.Effect);
             }
             catch (Exception ex)
             {
